@@ -3,7 +3,7 @@ using System.Text.Json.Nodes;
 
 namespace Garrodex.LicenseProxy.ConfigTool.Services;
 
-public class ConfigurationService
+public partial class ConfigurationService
 {
     public string ConfigFilePath { get; } = Path.Combine(
         Garrodex.LicenseProxy.Configuration.LicenseProxyPaths.GetDataPath(), "appsettings.json");

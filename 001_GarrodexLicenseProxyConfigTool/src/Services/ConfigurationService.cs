@@ -8,16 +8,14 @@ namespace Garrodex.LicenseProxy.ConfigTool.Services;
 /// Reads and writes appsettings.json. Config keys separated by ':' are written as nested
 /// JSON objects.
 /// </summary>
-public class ConfigurationService
+public partial class ConfigurationService
 {
-    public string ConfigFilePath { get; }
     public string ProbeFilePath { get; }
 
     public ConfigurationService()
     {
         var baseDir = AppContext.BaseDirectory;
-        // The files are looked up in the parent directory first, then next to the tool.
-        ConfigFilePath = ResolveFile(baseDir, "appsettings.json");
+        // The probe file is looked up in the parent directory first, then next to the tool.
         ProbeFilePath = ResolveFile(baseDir, "Probe.cs");
     }
 

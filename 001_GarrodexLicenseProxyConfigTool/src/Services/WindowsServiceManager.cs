@@ -7,6 +7,11 @@ public class WindowsServiceManager
     private const string ServiceName = "Garrodex.LicenseProxy";
 
     /// <summary>
+    /// The certificate file assumed when the configuration names none.
+    /// </summary>
+    public static string CertificatePath { get; } = Path.Combine(LicenseProxyPaths.GetDataPath(), "certificate.pfx");
+
+    /// <summary>
     /// ServiceController reports an unregistered service as InvalidOperationException, which maps
     /// to null here.
     /// </summary>

@@ -7,11 +7,6 @@ namespace Garrodex.LicenseProxy.ConfigTool.ViewModels;
 
 public partial class MainViewModel : ObservableObject
 {
-    private readonly ConfigurationService _configService;
-    private readonly WindowsServiceManager _serviceManager;
-    private readonly NetworkViewModel _network;
-    private readonly SslViewModel _ssl;
-
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsNotBusy))]
     private bool _isBusy;
@@ -21,26 +16,11 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty]
     private string _busyMessage = string.Empty;
 
-    public MainViewModel(
-        ConfigurationService configService,
-        WindowsServiceManager serviceManager,
-        NetworkViewModel network,
-        SslViewModel ssl)
-    {
-        _configService = configService;
-        _serviceManager = serviceManager;
-        _network = network;
-        _ssl = ssl;
-
-        // Any load failure propagates out of the constructor, because nothing here catches it.
-        LoadConfig();
-    }
-
     private void LoadConfig()
     {
         var root = _configService.LoadConfig();
-        _network.LoadFrom(_configService, root);
-        _ssl.LoadFrom(_configService, root);
+        Network.LoadFrom(_configService, root);
+        Ssl.LoadFrom(_configService, root);
     }
 
     /// <summary>
@@ -49,7 +29,7 @@ public partial class MainViewModel : ObservableObject
     /// </summary>
     private bool ValidateConfig()
     {
-        if (!_ssl.Validate(out var sslError, out var sslWarning))
+        if (!Ssl.Validate(out var sslError, out var sslWarning))
         {
             MessageBox.Show(sslError, "Validation Error", MessageBoxButton.OK, MessageBoxImage.Error);
             return false;
@@ -75,8 +55,8 @@ public partial class MainViewModel : ObservableObject
     private System.Text.Json.Nodes.JsonNode BuildConfig()
     {
         var root = _configService.LoadConfig();
-        _network.SaveTo(_configService, root);
-        _ssl.SaveTo(_configService, root);
+        Network.SaveTo(_configService, root);
+        Ssl.SaveTo(_configService, root);
         return root;
     }
 

@@ -25,8 +25,8 @@ public partial class MainViewModel : ObservableObject
 
         Network = new NetworkViewModel();
         Ssl = new SslViewModel();
-        // Status shares this Ssl instance, so both always see the same certificate state.
-        Status = new StatusViewModel(Ssl, serviceManager);
+        // Status reports its busy state through this view model.
+        Status = new StatusViewModel(serviceManager, configService, this);
 
         // Loading happens in the constructor. Errors are caught and shown through SaveErrorMessage
         // instead of being thrown.
@@ -37,10 +37,7 @@ public partial class MainViewModel : ObservableObject
     {
         try
         {
-            var config = _configService.Load();
-
-            LoadNetworkSettings(config);
-            LoadSslSettings(config);
+            LoadConfig();
 
             AppLog.Info("Configuration loaded");
         }
@@ -98,7 +95,6 @@ public partial class MainViewModel : ObservableObject
         Ssl.CertificateSubject = cert.Subject;
     }
 
-    [RelayCommand]
     private async Task SaveAsync()
     {
         IsSaving = true;

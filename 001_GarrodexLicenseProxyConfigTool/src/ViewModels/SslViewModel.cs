@@ -46,6 +46,14 @@ public partial class SslViewModel : ObservableObject
     [ObservableProperty]
     private string _caCertificateInfo = string.Empty;
 
+    // The TlsSettings section's certificate, read by MainViewModel.LoadSslSettings and written by SaveAsync.
+    [ObservableProperty] private bool _certificateExists;
+    [ObservableProperty] private string? _certificateThumbprint;
+    [ObservableProperty] private string? _certificateSubject;
+    [ObservableProperty] private bool _isClientCertificateValidationEnabled;
+    [ObservableProperty] private string? _issuerThumbprint;
+    [ObservableProperty] private string? _clientCertificateWhitelist;
+
     /// <summary>
     /// The generated setter calls this only when the value actually changes, so listeners get no
     /// duplicate notifications.

@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace Garrodex.LicenseProxy.ConfigTool.Views;
+
+public partial class NetworkView : Page
+{
+    public NetworkView()
+    {
+        InitializeComponent();
+    }
+}
