@@ -67,6 +67,13 @@ public class ProxyTests(StandInFixture standIn) : IClassFixture<StandInFixture>
     private static async Task<JsonElement> Upstream(HttpResponseMessage health) =>
         JsonDocument.Parse(await health.Content.ReadAsStringAsync()).RootElement.GetProperty("upstream");
 
+    private static X509Certificate2 SelfSignedCertificate()
+    {
+        using var key = RSA.Create(2048);
+        return new CertificateRequest("CN=proxy-test", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+    }
+
     private static async Task WithEnvironment(Dictionary<string, string> variables, Func<Task> test)
     {
         foreach (var (name, value) in variables)
@@ -162,9 +169,7 @@ public class ProxyTests(StandInFixture standIn) : IClassFixture<StandInFixture>
     [Fact]
     public async Task HttpsEndpoint_UsesTheConfiguredPfx()
     {
-        using var key = RSA.Create(2048);
-        using var certificate = new CertificateRequest("CN=proxy-test", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
-            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        using var certificate = SelfSignedCertificate();
         var pfxPath = Path.GetTempFileName();
         await File.WriteAllBytesAsync(pfxPath, certificate.Export(X509ContentType.Pfx, "secret"));
 
@@ -193,9 +198,7 @@ public class ProxyTests(StandInFixture standIn) : IClassFixture<StandInFixture>
     [Fact]
     public async Task CertificateLoader_ReadsPfxAndPemOrDer()
     {
-        using var key = RSA.Create(2048);
-        using var certificate = new CertificateRequest("CN=loader-test", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
-            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        using var certificate = SelfSignedCertificate();
         var path = Path.GetTempFileName();
         try
         {
