@@ -39,7 +39,7 @@ builder.WebHost.ConfigureKestrel((context, kestrel) => kestrel
     .Configure(context.Configuration.GetSection("Kestrel"))
     .Endpoint("Https", endpoint =>
     {
-        var ssl = context.Configuration.GetSection(SslOptions.SectionName).Get<SslOptions>() ?? new SslOptions();
+        var ssl = kestrel.ApplicationServices.GetRequiredService<IOptions<SslOptions>>().Value;
         if (ssl.HasCertificate)
             endpoint.HttpsOptions.ServerCertificate = LoadServerCertificate(ssl);
     }));
