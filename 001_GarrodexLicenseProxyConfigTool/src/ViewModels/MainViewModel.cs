@@ -85,7 +85,6 @@ public partial class MainViewModel : ObservableObject
             return;
         }
 
-        Ssl.CertificateExists = true;
         // This throws if the file is missing or the password is wrong. LoadConfiguration catches
         // that and reports it.
         var cert = new X509Certificate2(
@@ -93,6 +92,9 @@ public partial class MainViewModel : ObservableObject
             netConfig.Tls.CertificatePassword);
         Ssl.CertificateThumbprint = cert.Thumbprint;
         Ssl.CertificateSubject = cert.Subject;
+        // Set only once the certificate is read, so a failed read never lets SaveAsync write an
+        // unset subject.
+        Ssl.CertificateExists = true;
     }
 
     private async Task SaveAsync()

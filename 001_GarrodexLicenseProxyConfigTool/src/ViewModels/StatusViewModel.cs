@@ -253,7 +253,8 @@ public partial class StatusViewModel : ObservableObject
         }
         catch (TaskCanceledException)
         {
-            // Timeout
+            // Timeout: a proxy that accepts but never answers is not shown as its last status.
+            HealthStatus = "Proxy not responding";
         }
     }
 
