@@ -50,16 +50,16 @@ public partial class MainViewModel : ObservableObject
 
     private void LoadNetworkSettings(System.Text.Json.Nodes.JsonObject config)
     {
-        var dotternet = _configService.GetSection(config, LicenseProxyConfigurationCore.DotRestSettingsSection);
-        if (dotternet != null)
+        var dotRestSettings = _configService.GetSection(config, LicenseProxyConfigurationCore.DotRestSettingsSection);
+        if (dotRestSettings != null)
         {
-            Network.Url = dotternet["Url"]?.GetValue<string>() ?? "";
+            Network.Url = dotRestSettings["Url"]?.GetValue<string>() ?? "";
             // Each value must have the JSON type read here, and a mismatch throws.
             // LoadConfiguration catches it, so the remaining settings, including TLS, stay
             // unloaded. Numbers are kept as text for editing, and SaveAsync parses them back.
-            Network.KeepaliveInterval = dotternet["KeepaliveInterval"]?.GetValue<int>().ToString() ?? "";
-            Network.DefaultProbeEnabled = dotternet["EnableDefaultProbe"]?.GetValue<bool>() ?? false;
-            Network.LicenseCacheTimeoutMinutes = dotternet["LicenseCacheTimeoutMinutes"]?.GetValue<int>().ToString() ?? "";
+            Network.KeepaliveInterval = dotRestSettings["KeepaliveInterval"]?.GetValue<int>().ToString() ?? "";
+            Network.DefaultProbeEnabled = dotRestSettings["EnableDefaultProbe"]?.GetValue<bool>() ?? false;
+            Network.LicenseCacheTimeoutMinutes = dotRestSettings["LicenseCacheTimeoutMinutes"]?.GetValue<int>().ToString() ?? "";
         }
 
         var dnsSettings = _configService.GetSection(config, LicenseProxyConfigurationCore.DnsSettingsSection);
@@ -78,8 +78,8 @@ public partial class MainViewModel : ObservableObject
     private void LoadSslSettings(System.Text.Json.Nodes.JsonObject config)
     {
         // TLS values are read from the file by path, not from config.
-        var netConfig = LicenseProxyConfigurationCore.Load(_configService.ConfigFilePath);
-        if (!netConfig.Tls.HasCertificate)
+        var proxyConfig = LicenseProxyConfigurationCore.Load(_configService.ConfigFilePath);
+        if (!proxyConfig.Tls.HasCertificate)
         {
             Ssl.CertificateExists = false;
             return;
@@ -88,8 +88,8 @@ public partial class MainViewModel : ObservableObject
         // This throws if the file is missing or the password is wrong. LoadConfiguration catches
         // that and reports it.
         var cert = new X509Certificate2(
-            netConfig.Tls.CertificatePath!,
-            netConfig.Tls.CertificatePassword);
+            proxyConfig.Tls.CertificatePath!,
+            proxyConfig.Tls.CertificatePassword);
         Ssl.CertificateThumbprint = cert.Thumbprint;
         Ssl.CertificateSubject = cert.Subject;
         // Set only once the certificate is read, so a failed read never lets SaveAsync write an
@@ -112,9 +112,9 @@ public partial class MainViewModel : ObservableObject
             values[$"{LicenseProxyConfigurationCore.DotRestSettingsSection}:Url"] = Network.Url;
             // int.TryParse accepts surrounding whitespace, so " 45 " saves 45. Text such as "abc"
             // saves the default of 30, or 60 for the cache timeout.
-            values[$"{LicenseProxyConfigurationCore.DotRestSettingsSection}:KeepaliveInterval"] = int.TryParse(Network.KeepaliveInterval, out int ka) ? ka : 30;
+            values[$"{LicenseProxyConfigurationCore.DotRestSettingsSection}:KeepaliveInterval"] = int.TryParse(Network.KeepaliveInterval, out int keepalive) ? keepalive : 30;
             values[$"{LicenseProxyConfigurationCore.DotRestSettingsSection}:EnableDefaultProbe"] = Network.DefaultProbeEnabled;
-            values[$"{LicenseProxyConfigurationCore.DotRestSettingsSection}:LicenseCacheTimeoutMinutes"] = int.TryParse(Network.LicenseCacheTimeoutMinutes, out int ct) ? ct : 60;
+            values[$"{LicenseProxyConfigurationCore.DotRestSettingsSection}:LicenseCacheTimeoutMinutes"] = int.TryParse(Network.LicenseCacheTimeoutMinutes, out int cacheTimeout) ? cacheTimeout : 60;
 
             // DNS domain names
             var domainArray = new System.Text.Json.Nodes.JsonArray();
