@@ -4,7 +4,7 @@ namespace Garrodex.LicenseProxy.ConfigTool.Services;
 
 public class WindowsServiceManager
 {
-    private const string ServiceName = "Garrodex.LicenseProxy";
+    private const string ServiceName = LicenseProxyPaths.ServiceName;
 
     /// <summary>
     /// The certificate file assumed when the configuration names none.
