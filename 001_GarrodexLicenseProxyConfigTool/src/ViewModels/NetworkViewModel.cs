@@ -48,7 +48,7 @@ public partial class NetworkViewModel : ObservableObject
         // Blank rows are not saved.
         (config[LicenseProxyConfigurationCore.DnsSettingsSection] ??= new JsonObject())[HostNameList] = new JsonArray(
             DomainNames.Where(item => !string.IsNullOrWhiteSpace(item.Value))
-                .Select(item => (JsonNode?)JsonValue.Create(item.Value)).ToArray());
+                .Select(item => JsonValue.Create(item.Value)).ToArray());
     }
 
     /// <summary>
